@@ -73,7 +73,7 @@ namespace SpotifyUpdater
                             if(lastModify == today || dayDiff <= 7)
                             {
                                 Console.WriteLine("Copying " + j.Name);
-                                DirectoryCopy(j.FullName, "C:\\Spotify", true);
+                                DirectoryCopy(j.FullName, Path.Combine("C:\\Spotify", j.Name), true);
                             }
 
                         }
