@@ -55,10 +55,11 @@ public class ProgramTests : IDisposable
 
     void LayUpdate(string from, string to)
     {
+        var installer = Path.Combine(Update, "SpotifyUpdate.exe");
         Directory.CreateDirectory(Path.Combine(Update, "new"));
-        File.Copy(Path.Combine(Repo, "stubs/SpotifyUpdate.exe"), Path.Combine(Update, "SpotifyUpdate.exe"));
+        File.Copy(Path.Combine(Repo, "stubs/SpotifyUpdate.exe"), installer);
         File.WriteAllText(Path.Combine(Update, "update.json"),
-            $"{{\"version_from\":\"{from}\",\"version_to\":\"{to}\",\"update_path\":\"{Path.Combine(Update, "SpotifyUpdate.exe")}\"}}");
+            $"{{\"version_from\":\"{from}\",\"version_to\":\"{to}\",\"update_path\":\"{installer}\"}}");
     }
 
     [Fact]
